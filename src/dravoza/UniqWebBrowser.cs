@@ -1,3 +1,5 @@
+using bstcs.Util;
+
 using CefSharp.WinForms;
 
 namespace dravoza
