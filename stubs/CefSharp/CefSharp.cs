@@ -30,8 +30,6 @@ namespace CefSharp
 
     public enum FilterStatus
     {
-        NeedMoreData,
-        Error,
         Done
     }
 
