@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 
@@ -22,6 +24,11 @@ public class EngineControlTests
         Assert.True(Site.WaitFor(() => Site.Hits["/child"] > hits));
 
         Assert.False(Site.NewEngine().WaitLoadFinished(Site.Url("/slow"), 500));
+
+        // the frame ends first; the page ends after /slow's 3 s
+        var sw = Stopwatch.StartNew();
+        Assert.True(Site.NewEngine().WaitLoadFinished(Site.Url("/late")));
+        Assert.True(sw.ElapsedMilliseconds > 2500);
     }
 
     [Fact]
@@ -85,11 +92,13 @@ public class EngineControlTests
         Assert.Equal(1000, engine.scroll_multi_by_count(2, 500, 0));
         // #more is added once the page is scrolled past 1500
         Assert.InRange(engine.scroll_multi_by_css("#more", 500, 0), 1500, 2000);
-        int bottom = engine.scroll_multi_to_end(1000, 5, 0);
+        int bottom = engine.scroll_multi_to_end(2000, 5, 0);
         Assert.InRange(bottom, max - 300, max);
         Assert.True(engine.is_arrived_bottom());
         Assert.Equal(0, engine.scroll_to_top());
         Assert.Equal(bottom, engine.scroll_to_bottom());
+        engine.GetBrowser().Size = new Size(800, 600);
+        Assert.True(engine.is_arrived_bottom());
     }
 
     [Fact]

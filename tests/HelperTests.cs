@@ -44,6 +44,7 @@ public class HelperTests
         Assert.Equal("x", browser.GetOnlyProperty());
         browser.SetFingerPrint(EBrowserFingerPrint.eBrowserFingerPrint3);
         Assert.Equal(EBrowserFingerPrint.eBrowserFingerPrint3, browser.GetFingerPrint());
+        Assert.Equal(EBrowserFingerPrint.eBrowserFingerPrint0, new ChromiumWebBrowser("").GetFingerPrint());
         Assert.Contains("--> key=only, value=x", ConsoleOf(browser.PrintUserData));
 
         Assert.False(browser.SetProperty(null, 1));
@@ -97,18 +98,19 @@ public class HelperTests
     public void KeywordCapRequestHandlerCapturesResponseAndPostData()
     {
         var engine = Site.NewEngine();
-        var handler = new KeywordCapRequestHandler("api/d.ta");
+        var handler = new KeywordCapRequestHandler("api/d.ta|other");
         var got = new List<object[]>();
         handler.RespCaptured += (mime, url, request, response, body) => got.Add(new object[] { mime, url, request, response, body });
         engine.GetBrowser().RequestHandler = handler;
 
         Assert.True(engine.WaitLoadFinished(Site.Url("/fetch")));
-        Assert.True(Site.WaitFor(() => got.Count > 0));
-        var cap = got.Single();
+        Assert.True(Site.WaitFor(() => got.Count > 1));
+        var cap = got.Single(c => (string)c[1] != Site.Url("/other"));
         Assert.Equal("application/json", cap[0]);
         Assert.Equal(Site.Url("/api/data?x=1"), cap[1]);
         Assert.Equal("POST", ((IRequest)cap[2]).Method);
         Assert.Equal("a=1&b=2", CefHelper.GetPostData((IRequest)cap[2]));
+        Assert.Equal("", CefHelper.GetPostData((IRequest)got.Single(c => (string)c[1] == Site.Url("/other"))[2]));
         Assert.Equal(200, ((IResponse)cap[3]).StatusCode);
         Assert.Equal("{\"ok\":1}", Encoding.UTF8.GetString((byte[])cap[4]));
     }

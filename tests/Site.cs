@@ -32,6 +32,7 @@ public static class Site
         ["/api/data"] = "{\"ok\":1}",
         ["/other"] = "other",
         ["/slow"] = "<!DOCTYPE html><p>slow</p>",
+        ["/late"] = "<!DOCTYPE html><iframe src=\"/child\"></iframe><img src=\"/slow\">",
     };
 
     public static readonly ConcurrentDictionary<string, int> Hits = new ConcurrentDictionary<string, int>();

@@ -138,7 +138,7 @@ namespace dravoza
 
         public static EBrowserFingerPrint GetFingerPrint(this ChromiumWebBrowser browser)
         {
-            return (EBrowserFingerPrint) GetProperty(browser, browser_finger_id);
+            return (EBrowserFingerPrint) GetProperty(browser, browser_finger_id, EBrowserFingerPrint.eBrowserFingerPrint0);
         }
     }
 
@@ -149,6 +149,10 @@ namespace dravoza
         /// </summary>
         public static string GetPostData(CefSharp.IRequest request, bool bUtf8 = true)
         {
+            if (request.PostData == null) {
+                return "";
+            }
+
             var elements = request.PostData.Elements;
             StringBuilder poststr = new StringBuilder();
 

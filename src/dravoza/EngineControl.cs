@@ -85,7 +85,10 @@ namespace dravoza
                 DebugInfo.Write("frame["+frame.Name+"] load finished", "white");
             }
 
-            _event_LoadFinished.Set();
+            if (frame.IsMain)
+            {
+                _event_LoadFinished.Set();
+            }
         }
 
         // ------ 控制翻页相关 ------------------
@@ -434,7 +437,9 @@ namespace dravoza
         {
             var cur_pos = get_scroll_cur_pos();
             var max_pos = get_scroll_max_pos();
-            var real_offset = Math.Abs(max_pos - cur_pos);
+            // 减去可见窗口的高度
+            var view_height = ExecuteJavaScriptWithResp("document.documentElement.clientHeight")?.Result.ToInt() ?? 0;
+            var real_offset = max_pos - view_height - cur_pos;
 
             DebugInfo.Print($"cur_pos={cur_pos}, max_pos={max_pos}, real_offset={real_offset}");
             if (real_offset < nAllowOffset)

@@ -106,6 +106,19 @@ namespace CefSharp
                     }
                 };
                 page.RequestFinished += (s, e) => Capture(e.Request);
+                // a subframe's load ends when its own document has loaded, before the main frame's
+                ((CDPSession)page.Client).MessageReceived += (s, e) =>
+                {
+                    if (e.MessageID == "Page.lifecycleEvent" && e.MessageData.GetProperty("name").GetString() == "load")
+                    {
+                        var id = e.MessageData.GetProperty("frameId").GetString();
+                        var f = page.Frames.FirstOrDefault(o => o.Id == id && o.ParentFrame != null);
+                        if (f != null)
+                        {
+                            _control.OnFrameLoadEnd(new Frame(this, f));
+                        }
+                    }
+                };
                 return page;
             });
             _queue = _page;
@@ -129,14 +142,8 @@ namespace CefSharp
             Enqueue(async p =>
             {
                 await navigation(p);
-                return p.Frames;
-            }).ContinueWith(t =>
-            {
-                foreach (var f in t.Result.OrderBy(f => f.ParentFrame == null))
-                {
-                    _control.OnFrameLoadEnd(new Frame(this, f));
-                }
-            }, TaskContinuationOptions.OnlyOnRanToCompletion);
+                return p.MainFrame;
+            }).ContinueWith(t => _control.OnFrameLoadEnd(new Frame(this, t.Result)), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
 
         internal void Resize(int width, int height)
@@ -231,6 +238,7 @@ namespace CefSharp
         public string Name => _f.Name;
         public string Url => _f.Url;
         public bool IsValid => !_f.Detached;
+        public bool IsMain => _f.ParentFrame == null;
 
         public Task<string> GetSourceAsync()
         {

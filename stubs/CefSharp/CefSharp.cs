@@ -90,6 +90,7 @@ namespace CefSharp
         string Name { get; }
         string Url { get; }
         bool IsValid { get; }
+        bool IsMain { get; }
         Task<string> GetSourceAsync();
         void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank", int startLine = 1);
         Task<JavascriptResponse> EvaluateScriptAsync(string script, string scriptUrl = "about:blank", int startLine = 1, TimeSpan? timeout = null, bool useImmediatelyInvokedFuncExpression = false);
