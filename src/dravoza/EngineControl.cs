@@ -115,7 +115,6 @@ namespace dravoza
 
         private void _browser_AddressChanged(object sender, AddressChangedEventArgs e)
         {
-            var url = e.Address.ToString();
             var visitor = new CookieVisitor();
             visitor.SendCookie += visitor_SendCookie;
 
@@ -245,7 +244,7 @@ namespace dravoza
                 _browser.GetBrowser().MainFrame.EvaluateScriptAsync(strJsCode, "about:blank", 1, null, false).
                                 ContinueWith(t =>
                                 {
-                                    ret_jsResp = t.Result; ;
+                                    ret_jsResp = t.Result;
                                     _event_ExecuteJavaScriptFinished.Set();
                                 });
 
@@ -574,8 +573,7 @@ namespace dravoza
 
         public string GetUrl()
         {
-            string url = _browser.GetBrowser().MainFrame.Url;
-            return url;
+            return _browser.GetBrowser().MainFrame.Url;
         }
 
         public void OpenUrl(string url)
@@ -653,8 +651,8 @@ namespace dravoza
             }
             else
             {
-                int nCompactPerc = (int)(((float)cur_pos / (float)max_pos * 100.0));
-                strLog = string.Format("页面加载进度:{0}%", nCompactPerc);
+                int nLoadPerc = (int)((float)cur_pos / max_pos * 100.0);
+                strLog = string.Format("页面加载进度:{0}%", nLoadPerc);
             }
 
             SetStatusLog(strLog, "BLACK", false);
